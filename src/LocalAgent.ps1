@@ -27,3 +27,4 @@ while ($listener.IsListening) {
     } catch {}
 }
 if ($tray) { $tray.Dispose() }
+Remove-Item "$PSScriptRoot/agent.pid"
