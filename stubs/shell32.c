@@ -8,10 +8,11 @@ int SHGetKnownFolderPath(const unsigned char *id, unsigned flags, void *token, u
 {
     static const unsigned char downloads[16] = { 0x90, 0xE2, 0x4D, 0x37, 0x3F, 0x12, 0x65, 0x45, 0x91, 0x64, 0x39, 0xC4, 0x92, 0x5E, 0x46, 0x7B };
     const char *home = getenv("HOME"), *suffix = "/Downloads";
-    size_t length, i;
+    size_t length, total, i;
     if (memcmp(id, downloads, 16) != 0 || home == NULL) return (int)0x80004005;
     length = strlen(home);
-    *path = malloc((length + strlen(suffix) + 1) * sizeof **path);
-    for (i = 0; i <= length + strlen(suffix); i++) (*path)[i] = (unsigned char)(i < length ? home[i] : suffix[i - length]);
+    total = length + strlen(suffix);
+    *path = malloc((total + 1) * sizeof **path);
+    for (i = 0; i <= total; i++) (*path)[i] = (unsigned char)(i < length ? home[i] : suffix[i - length]);
     return 0;
 }
