@@ -37,7 +37,7 @@ internal static class Setup
                 // A different non-empty version means another agent still owns the port. It must
                 // be stopped first, because the new agent could not start and the wait below would
                 // time out.
-                if (!(string.IsNullOrEmpty(runningVersion) || string.Equals(runningVersion, Version, StringComparison.OrdinalIgnoreCase)))
+                if (!string.IsNullOrEmpty(runningVersion))
                 {
                     MessageBox.Show("目前仍有舊版本本機服務正在執行（" + runningVersion + "）。\r\n\r\n請先在 Windows 系統匣的工具圖示按右鍵，選擇「結束本機服務」，再重新執行此安裝檔。", "請先結束舊版本", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     return 5;
