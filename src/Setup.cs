@@ -54,13 +54,12 @@ internal static class Setup
                 ExtractResource("LANShare.Web.app.js", Path.Combine(webDirectory, "app.js"));
                 ExtractResource("LANShare.Web.styles.css", Path.Combine(webDirectory, "styles.css"));
 
-                string installerPath = Assembly.GetExecutingAssembly().Location;
                 string hash;
-                using (FileStream stream = File.OpenRead(installerPath))
+                using (FileStream stream = File.OpenRead(script))
                 using (SHA256 sha256 = SHA256.Create())
                     hash = BitConverter.ToString(sha256.ComputeHash(stream)).Replace("-", "");
 
-                var receipt = new { Product = "LAN-Share-Tool", Version = Version, LocalAgentScriptPath = installerPath, LocalAgentScriptSha256 = hash, Downloads = GetDownloadsPath() };
+                var receipt = new { Product = "LAN-Share-Tool", Version = Version, LocalAgentScriptPath = script, LocalAgentScriptSha256 = hash, Downloads = GetDownloadsPath() };
                 // The record is written with a UTF-8 byte order mark. An empty Downloads value
                 // means the folder lookup failed.
                 File.WriteAllText(Path.Combine(root, "install-receipt.json"), new JavaScriptSerializer().Serialize(receipt), new UTF8Encoding(true));
